@@ -443,13 +443,19 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                 if (os == OrderState.Filled || os == OrderState.Cancelled) FinalizeManual(x.Order, x.Order.Filled);
             }
 
-            send("{\"t\":\"fill\",\"acct\":" + Json.Str(x.Account.Name) + ",\"order_id\":" + Json.Str(x.OrderId)
+            send(FillFrame(x, "fill"));
+        }
+
+        // A fill as MibeVo reads it; a resync sends the same keys as "execution_report".
+        internal static string FillFrame(Execution x, string t)
+        {
+            return "{\"t\":" + Json.Str(t) + ",\"acct\":" + Json.Str(x.Account.Name) + ",\"order_id\":" + Json.Str(x.OrderId)
                 + ",\"exec_id\":" + Json.Str(x.ExecutionId) + ",\"instrument\":" + Json.Str(x.Instrument.FullName)
                 + ",\"side\":" + Json.Str(x.MarketPosition == MarketPosition.Long ? "buy" : "sell")
                 + ",\"qty\":" + x.Quantity + ",\"price\":" + Json.Num(x.Price)
                 + ",\"entry\":" + Json.Bool(x.IsEntry) + ",\"time\":" + AccountWatcher.UnixMs(x.Time)
                 + ",\"commission\":" + Json.Num(x.Commission)
-                + ",\"point_value\":" + Json.Num(x.Instrument.MasterInstrument.PointValue) + "}");
+                + ",\"point_value\":" + Json.Num(x.Instrument.MasterInstrument.PointValue) + "}";
         }
 
         // Keeps protective exits equal to the open quantity (doc 06 §3.9), newest brackets first.
