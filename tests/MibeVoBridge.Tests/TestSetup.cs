@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using NinjaTrader.Cbi;
 using NinjaTrader.Core;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.AddOns.MibeVoBridge;
+using BridgeServer;
 using Xunit;
 
 // The platform's accounts, the settings folder and the add-on's parts are process-wide, so the tests run one at a time.
@@ -57,6 +59,44 @@ namespace MibeVoBridge.Tests
             var clock = Stopwatch.StartNew();
             while (!done() && clock.ElapsedMilliseconds < ms) Thread.Sleep(20);
             Assert.True(done(), "timed out");
+        }
+
+        /// <summary>The service stand-in, on a free port for the whole run.</summary>
+        public static readonly StandInServer Service = StartService();
+
+        static StandInServer StartService()
+        {
+            var s = new StandInServer();
+            s.Start(0);
+            return s;
+        }
+
+        /// <summary>Points the add-on at the service, pairs it with a code for an account of the test's own, and waits
+        /// for its hello and the config that answers it.</summary>
+        public void Pair()
+        {
+            MibeVoBridgeAddOn.Settings.BaseUrl = Service.BaseUrl;
+            Service.ClearFrames();
+            Assert.Null(MibeVoBridgeAddOn.Client.PairAsync(Service.IssueCode(Guid.NewGuid().ToString("N"))).Result);
+            WaitFor(() => Received("hello") != null && MibeVoBridgeAddOn.Local.HasConfig);
+        }
+
+        /// <summary>The newest frame of that type the service received that matches; null when none.</summary>
+        public static Dictionary<string, object> Received(string t, Func<Dictionary<string, object>, bool> match = null)
+        {
+            foreach (var text in Service.Frames.Reverse())
+            {
+                if (!text.StartsWith("{")) continue;
+                var f = Json.Obj(Json.Parse(text));
+                if (Json.GetStr(f, "t") == t && (match == null || match(f))) return f;
+            }
+            return null;
+        }
+
+        public static Dictionary<string, object> WaitReceived(string t, Func<Dictionary<string, object>, bool> match = null)
+        {
+            WaitFor(() => Received(t, match) != null);
+            return Received(t, match);
         }
 
         public void Dispose() { addOn.SetState(State.Terminated); }

@@ -1,0 +1,132 @@
+using System.Collections.Generic;
+using System.Linq;
+using NinjaTrader.Cbi;
+using NinjaTrader.NinjaScript.AddOns.MibeVoBridge;
+using Xunit;
+
+namespace MibeVoBridge.Tests
+{
+    /// <summary>J2-J6, J10: the add-on as its start joins it, against the service stand-in.</summary>
+    public sealed class ServiceTests
+    {
+        static BridgeClient Client => MibeVoBridgeAddOn.Client;
+
+        [Fact]
+        public void PairingConnectsWithHelloOrShowsTheError()
+        {
+            using var p = new Platform();
+            p.Pair();
+            Assert.Equal(BridgeStatus.Connected, Client.Status);
+            Assert.Equal(MibeVoBridgeAddOn.Settings.InstallId, Json.GetStr(Platform.Received("hello"), "install_id"));
+
+            Client.Unpair();
+            Assert.Equal(BridgeStatus.NotPaired, Client.Status);
+            Assert.Null(BridgeSettings.LoadToken());
+            Assert.Equal("Unknown pairing code", Client.PairAsync("WRONG12").Result);
+            MibeVoBridgeAddOn.Settings.BaseUrl = "https://127.0.0.1:1/";
+            Assert.StartsWith("Couldn't reach", Client.PairAsync("ABCDEFG").Result);
+        }
+
+        [Fact]
+        public void ClosesAndDropsMoveTheStatusAsTheirCodesSay()
+        {
+            using var p = new Platform();
+            p.Pair();
+            Platform.Service.Drop();
+            Platform.WaitFor(() => Client.Status == BridgeStatus.Reconnecting);
+            Platform.WaitFor(() => Client.Status == BridgeStatus.Connected);
+
+            // A second install on the same account takes the connection; the first keeps its token.
+            using var second = new BridgeClient(MibeVoBridgeAddOn.Settings);
+            second.Start();
+            Platform.WaitFor(() => Client.Status == BridgeStatus.Stopped && second.Status == BridgeStatus.Connected);
+            Assert.NotNull(BridgeSettings.LoadToken());
+
+            Platform.Service.Revoke();
+            Platform.WaitFor(() => second.Status == BridgeStatus.NotPaired);
+            Assert.Null(BridgeSettings.LoadToken());
+        }
+
+        [Fact]
+        public void ResyncSendsTheSnapshotThenTheExecutionReports()
+        {
+            using var p = new Platform("Apex1");
+            p.Pair();
+            MibeVoBridgeAddOn.Settings.EnabledAccounts.Add("Apex1");
+            Platform.Manual(p["Apex1"], Platform.Instr("NQ", 21000), OrderAction.Buy, 1);
+            Platform.WaitFor(() => p["Apex1"].Executions.Count == 1);
+            Platform.Service.ClearFrames();
+            Platform.Service.Resync();
+            var report = Platform.WaitReceived("execution_report");
+            Assert.Equal("Apex1", Json.GetStr(report, "acct"));
+            Assert.Equal("buy", Json.GetStr(report, "side"));
+            var frames = Platform.Service.Frames.ToList();
+            Assert.True(frames.FindIndex(f => f.Contains("\"snapshot\"")) < frames.FindIndex(f => f.Contains("\"execution_report\"")));
+        }
+
+        static Dictionary<string, object> Command(string cmdId, string frame)
+        {
+            Platform.Service.Send("{\"cmd_id\":\"" + cmdId + "\"," + frame + "}");
+            return Platform.WaitReceived("ack", f => Json.GetStr(f, "cmd_id") == cmdId);
+        }
+
+        [Fact]
+        public void CommandsPlaceBracketCloseAndRebracketWithAcks()
+        {
+            using var p = new Platform("Apex1", "Apex2");
+            p.Pair();
+            var settings = MibeVoBridgeAddOn.Settings;
+            settings.EnabledAccounts.UnionWith(new[] { "Apex1", "Apex2" });
+            settings.TradeAccounts.Add("Apex1");
+            var es = Platform.Instr("ES", 6000);
+            var acct = p["Apex1"];
+            const string place = "\"t\":\"place\",\"acct\":\"Apex1\",\"instrument\":\"ES\",\"side\":\"buy\",\"order_type\":\"market\",\"qty\":2,"
+                + "\"sl\":{\"points\":10},\"tp\":{\"points\":20}";
+            var ack = Command("c1", place);
+            Assert.True((bool)ack["ok"]);
+            Order Leg(string prefix) { lock (acct.Orders) return acct.Orders.FirstOrDefault(o => o.Name.StartsWith(prefix) && o.OrderState == OrderState.Working); }
+            Platform.WaitFor(() => Leg("RD-S-") != null && Leg("RD-T-") != null);
+            Assert.Equal(5990, Leg("RD-S-").StopPrice);
+            Assert.Equal(6020, Leg("RD-T-").LimitPrice);
+            Assert.Equal(Leg("RD-S-").Oco, Leg("RD-T-").Oco);
+
+            // The same cmd_id returns the stored ack and places nothing.
+            Platform.Service.ClearFrames();
+            Assert.Equal(ack, Command("c1", place));
+            Assert.Equal(3, acct.Orders.Count);
+
+            Assert.Equal("Submitted", Json.GetStr(Command("c2", "\"t\":\"close\",\"acct\":\"Apex1\",\"instrument\":\"ES\",\"side\":\"long\",\"qty\":1"), "state"));
+            Platform.WaitFor(() => Leg("RD-S-")?.Quantity == 1 && Leg("RD-T-")?.Quantity == 1);
+            Assert.Equal("Changed", Json.GetStr(Command("c3", "\"t\":\"rebracket\",\"acct\":\"Apex1\",\"instrument\":\"ES\",\"sl\":{\"points\":5}"), "state"));
+            Platform.WaitFor(() => Leg("RD-S-")?.StopPrice == 5995);
+
+            Assert.StartsWith("orders aren't allowed on Apex2", Json.GetStr(Command("c4", place.Replace("Apex1", "Apex2")), "error"));
+            Assert.Equal("unsupported command cancel_all", Json.GetStr(Command("c5", "\"t\":\"cancel_all\",\"acct\":\"Apex1\""), "error"));
+        }
+
+        [Fact]
+        public void GroupEditsAreAnsweredAndTheConfigFollows()
+        {
+            using var p = new Platform("Apex1", "Apex2");
+            p.Pair();
+            var results = new List<string>();
+            Client.EditResult += (req, ok, stale, error) => { lock (results) results.Add(req + ":" + ok + ":" + stale); };
+            var local = MibeVoBridgeAddOn.Local;
+            var group = new LocalCopier.EditGroup { Leader = "Apex1", Name = "Mine", Followers = { new LocalCopier.EditFollower { Acct = "Apex2" } } };
+            local.SaveGroup(group, "r1");
+            Platform.WaitFor(() => local.EditGroups.Count == 1);
+            Assert.Contains("r1:True:False", results);
+            var saved = local.EditGroups[0];
+            Assert.Equal("Apex2", Assert.Single(saved.Followers).Acct);
+
+            // An edit made elsewhere later than this one wins: the save comes back stale.
+            Client.Send("{\"t\":\"group_save\",\"req\":\"r2\",\"group\":{\"leader\":\"Apex1\",\"group_id\":\"" + saved.GroupId
+                + "\",\"name\":\"Theirs\",\"edited_at\":" + (LocalCopier.NowEditStamp() + 3600000) + "}}");
+            Platform.WaitFor(() => local.EditGroups[0].Name == "Theirs");
+            group.GroupId = saved.GroupId;
+            local.SaveGroup(group, "r3");
+            Platform.WaitFor(() => results.Contains("r3:False:True"));
+            Assert.Equal("Theirs", local.EditGroups[0].Name);
+        }
+    }
+}
