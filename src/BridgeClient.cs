@@ -200,7 +200,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                     // frame can precede it.
                     using (var linked = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {
-                        var sender = Task.Run(() => SendLoop(linked.Token));   // SendLoop blocks in TryTake, so it gets a thread of its own
+                        var sender = Task.Run(() => SendLoop(linked.Token));   // SendLoop blocks in TryTake, so it starts on a worker rather than here
                         var pinger = PingLoop(linked.Token);
                         // This gets ct rather than the linked token. It ends on a close frame, or
                         // throws when the pinger aborts the socket, which lands in the generic
