@@ -51,7 +51,6 @@ public sealed class StandInServer : IDisposable
     public event Action<string> Received;
     public string[] Frames { get { lock (gate) return frames.ToArray(); } }
     public void ClearFrames() { lock (gate) frames.Clear(); }
-    public int Connections => Targets(null).Count;
 
     // Port 0 picks a free port; Port then tells which.
     public void Start(int port, string minAddonVersion = null)
