@@ -87,7 +87,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             return frames;
         }
 
-        /// <summary>Epoch milliseconds of the time taken as UTC.</summary>
-        public static long UnixMs(DateTime t) { return (long)(t - Epoch).TotalMilliseconds; }
+        /// <summary>Epoch milliseconds of the platform's local time, converted to UTC first.</summary>
+        public static long UnixMs(DateTime t) { return (long)(t.ToUniversalTime() - Epoch).TotalMilliseconds; }
     }
 }

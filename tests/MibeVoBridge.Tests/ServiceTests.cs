@@ -45,6 +45,17 @@ namespace MibeVoBridge.Tests
             Platform.Service.Revoke();
             Platform.WaitFor(() => second.Status == BridgeStatus.NotPaired);
             Assert.Null(BridgeSettings.LoadToken());
+
+            // A service that needs a newer add-on stops it with 4426; the token stays.
+            using var strict = new BridgeServer.StandInServer();
+            strict.Start(0, "99.0");
+            var details = new List<string>();
+            Client.StatusChanged += (status, detail) => { lock (details) details.Add(status + ":" + detail); };
+            MibeVoBridgeAddOn.Settings.BaseUrl = strict.BaseUrl;
+            Assert.Null(Client.PairAsync(strict.IssueCode()).Result);
+            Platform.WaitFor(() => { lock (details) return details.Exists(d => d.StartsWith("Stopped:Update the MibeVo Bridge add-on")); });
+            Assert.Equal(BridgeStatus.Stopped, Client.Status);
+            Assert.NotNull(BridgeSettings.LoadToken());
         }
 
         [Fact]
@@ -60,6 +71,8 @@ namespace MibeVoBridge.Tests
             var report = Platform.WaitReceived("execution_report");
             Assert.Equal("Apex1", Json.GetStr(report, "acct"));
             Assert.Equal("buy", Json.GetStr(report, "side"));
+            Assert.InRange(Json.GetNum(report, "time"), System.DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeMilliseconds(),
+                System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var frames = Platform.Service.Frames.ToList();
             Assert.True(frames.FindIndex(f => f.Contains("\"snapshot\"")) < frames.FindIndex(f => f.Contains("\"execution_report\"")));
         }
@@ -102,6 +115,14 @@ namespace MibeVoBridge.Tests
 
             Assert.StartsWith("orders aren't allowed on Apex2", Json.GetStr(Command("c4", place.Replace("Apex1", "Apex2")), "error"));
             Assert.Equal("unsupported command cancel_all", Json.GetStr(Command("c5", "\"t\":\"cancel_all\",\"acct\":\"Apex1\""), "error"));
+
+            // The window's per-account max refuses a larger place; its pause refuses any place, but a close still runs.
+            settings.MaxContracts["Apex1"] = 1;
+            Assert.StartsWith("2 contracts is over this account's max of 1", Json.GetStr(Command("c6", place), "error"));
+            settings.Paused = true;
+            Assert.Equal("paused", Json.GetStr(Command("c7", place), "error"));
+            Assert.Equal("Flattening", Json.GetStr(Command("c8", "\"t\":\"close\",\"acct\":\"Apex1\",\"instrument\":\"ES\",\"side\":\"long\""), "state"));
+            Platform.WaitFor(() => acct.Positions.All(x => x.MarketPosition == MarketPosition.Flat));
         }
 
         [Fact]
@@ -127,6 +148,26 @@ namespace MibeVoBridge.Tests
             local.SaveGroup(group, "r3");
             Platform.WaitFor(() => results.Contains("r3:False:True"));
             Assert.Equal("Theirs", local.EditGroups[0].Name);
+        }
+
+        [Fact]
+        public void LimitsEditsAreAnsweredAndTheConfigFollows()
+        {
+            using var p = new Platform("Apex1");
+            p.Pair();
+            var results = new List<string>();
+            Client.EditResult += (req, ok, stale, error) => { lock (results) results.Add(req + ":" + ok + ":" + error); };
+            var local = MibeVoBridgeAddOn.Local;
+            local.SaveLimits("Apex1", "{\"enabled\":true,\"daily_loss\":500,\"drawdown_type\":\"static\"}", "l1");
+            Platform.WaitFor(() => local.EditLimits.ContainsKey("Apex1"));
+            Assert.Contains("l1:True:", results);
+            Assert.Equal(500, Json.GetNum(local.EditLimits["Apex1"], "daily_loss"));
+
+            local.DeleteLimits("Apex1", "l2");
+            Platform.WaitFor(() => local.EditLimits.Count == 0);
+            Assert.Contains("l2:True:", results);
+            local.SaveLimits("", "{\"daily_loss\":1}", "l3");
+            Platform.WaitFor(() => { lock (results) return results.Contains("l3:False:Limits need an account"); });
         }
     }
 }
