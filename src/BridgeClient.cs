@@ -94,11 +94,12 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             req.ContentType = "application/json";
             req.Timeout = 15000;
             var bytes = Encoding.UTF8.GetBytes(body);
-            using (var s = await req.GetRequestStreamAsync().ConfigureAwait(false))
-                await s.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
             int status; string resp;
             try
             {
+                // Opening the request stream can connect, so a failure there is caught too.
+                using (var s = await req.GetRequestStreamAsync().ConfigureAwait(false))
+                    await s.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
                 using (var res = (HttpWebResponse)await req.GetResponseAsync().ConfigureAwait(false))
                 using (var sr = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
                 { status = (int)res.StatusCode; resp = await sr.ReadToEndAsync().ConfigureAwait(false); }
@@ -170,9 +171,10 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                 SetStatus(backoff == 1 ? BridgeStatus.Connecting : BridgeStatus.Reconnecting, "");
                 int closeCode = 0;
                 string closeReason = "";
+                ClientWebSocket socket = null;
                 try
                 {
-                    ws = new ClientWebSocket();
+                    ws = socket = new ClientWebSocket();
                     ws.Options.SetRequestHeader("Authorization", "Bearer " + token);
                     ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
                     var url = new Uri(settings.BaseUrl.Replace("https://", "wss://") + "?bridge=ws");
@@ -217,8 +219,10 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                 catch (Exception e) { closeReason = e.Message; }
                 finally
                 {
-                    try { if (ws != null) ws.Dispose(); } catch { }
-                    ws = null;
+                    // Only this pass's own socket is disposed and cleared: after a Start while
+                    // connected, the field may already hold the next loop's socket.
+                    try { if (socket != null) socket.Dispose(); } catch { }
+                    Interlocked.CompareExchange(ref ws, null, socket);
                 }
 
                 // 4401 means the server revoked the pairing. The token is cleared so later Starts
@@ -256,6 +260,9 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             // EndOfMessage.
             var buf = new byte[16384];
             var msg = new StringBuilder();
+            // The decoder carries a character split across two receives over to the next one.
+            var utf8 = Encoding.UTF8.GetDecoder();
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
             while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
             {
                 var r = await ws.ReceiveAsync(new ArraySegment<byte>(buf), ct).ConfigureAwait(false);
@@ -263,7 +270,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                     return Tuple.Create(ws.CloseStatus.HasValue ? (int)ws.CloseStatus.Value : 0, ws.CloseStatusDescription ?? "");
                 // Every non-close chunk counts, including pong replies.
                 Interlocked.Exchange(ref lastHeardTicks, DateTime.UtcNow.Ticks);   // any frame proves the link
-                msg.Append(Encoding.UTF8.GetString(buf, 0, r.Count));
+                msg.Append(chars, 0, utf8.GetChars(buf, 0, r.Count, chars, 0));
                 if (!r.EndOfMessage) continue;
                 string text = msg.ToString();
                 msg.Clear();
@@ -322,8 +329,9 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             while (!ct.IsCancellationRequested)
             {
                 string frame;
-                // The 500 ms timeout lets the loop notice cancellation twice a second.
-                if (outbox.TryTake(out frame, 500))
+                // The token ends the wait at once, so a loop stopped by a new Start never takes a
+                // frame meant for the next connection.
+                if (outbox.TryTake(out frame, 500, ct))
                     await SendRaw(frame, ct).ConfigureAwait(false);
             }
         }

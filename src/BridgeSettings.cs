@@ -38,6 +38,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
         public static BridgeSettings Load()
         {
             var s = new BridgeSettings();
+            bool unread = false;
             try
             {
                 if (File.Exists(SettingsPath))
@@ -64,10 +65,11 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                         }
                     }
             }
-            catch { }
+            catch { unread = true; }
             // The id is generated once and persisted so it stays stable. Save is outside the try,
-            // so a write failure propagates from Load.
-            if (string.IsNullOrEmpty(s.InstallId)) { s.InstallId = Guid.NewGuid().ToString("N"); s.Save(); }
+            // so a write failure propagates from Load. A file that exists but could not be read,
+            // for example while another process holds it, is left as it is.
+            if (!unread && string.IsNullOrEmpty(s.InstallId)) { s.InstallId = Guid.NewGuid().ToString("N"); s.Save(); }
             return s;
         }
 

@@ -10,13 +10,21 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
     internal sealed class CopyGroupsTab : ScrollViewer {
         private readonly StackPanel root = new StackPanel { Margin = new Thickness(12) };
         private readonly TextBlock status = Ui.Label("", 12, false, 0.8);
-        private bool dirty;
+        private readonly HashSet<object> dirty = new HashSet<object>();   // the cards with unsaved edits
+        private readonly Dictionary<string, object> saving = new Dictionary<string, object>();   // this tab's requests and the card each was sent for
 
         public CopyGroupsTab() {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             Content = root;
             MibeVoBridgeAddOn.Local.ConfigChanged += OnConfig;
             MibeVoBridgeAddOn.Client.EditResult += OnEditResult;
+            // Showing another tab unloads this one; its handlers are added back, once, when it loads again.
+            Loaded += (s, e) => {
+                MibeVoBridgeAddOn.Local.ConfigChanged -= OnConfig;
+                MibeVoBridgeAddOn.Local.ConfigChanged += OnConfig;
+                MibeVoBridgeAddOn.Client.EditResult -= OnEditResult;
+                MibeVoBridgeAddOn.Client.EditResult += OnEditResult;
+            };
             Unloaded += (s, e) => {
                 MibeVoBridgeAddOn.Local.ConfigChanged -= OnConfig;
                 MibeVoBridgeAddOn.Client.EditResult -= OnEditResult;
@@ -24,19 +32,24 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
             Build();
         }
 
-        private void OnConfig() { Dispatcher.InvokeAsync(() => { if (!dirty) Build(); else status.Text = "Changed elsewhere — click Reload to see it (your unsaved edits will be lost)."; }); }
+        private void OnConfig() { Dispatcher.InvokeAsync(() => { if (dirty.Count == 0) Build(); else status.Text = "Changed elsewhere — click Reload to see it (your unsaved edits will be lost)."; }); }
         private void OnEditResult(string req, bool ok, bool stale, string error) {
             Dispatcher.InvokeAsync(() => {
+                // Another tab's results are not this tab's to show, and a result rebuilds the cards only
+                // when no other card has unsaved edits.
+                object card;
+                if (!saving.TryGetValue(req, out card)) return;
+                saving.Remove(req);
                 status.Text = ok ? "Saved to MibeVo." : (stale ? "Not saved: this group was changed more recently elsewhere. Showing the latest." : "Not saved: " + error);
-                dirty = false;
-                Build();
+                dirty.Remove(card);
+                if (dirty.Count == 0) Build();
             });
         }
 
         private void Build() {
             root.Children.Clear();
 
-            var reload = Ui.Btn("Reload"); reload.Click += (s, e) => { dirty = false; status.Text = ""; Build(); };
+            var reload = Ui.Btn("Reload"); reload.Click += (s, e) => { dirty.Clear(); status.Text = ""; Build(); };
             var add = Ui.Btn("New group"); add.Click += (s, e) => AddNew();
             root.Children.Add(Ui.Row(add, reload));
             root.Children.Add(status);
@@ -53,9 +66,12 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
             var taken = new HashSet<string>(MibeVoBridgeAddOn.Local.EditGroups.Select(x => x.Leader));
             var free = shared.FirstOrDefault(a => !taken.Contains(a));
             if (free == null) { status.Text = "Every shared account already leads a group. Share another account first."; return; }
-            dirty = true;
-            root.Children.Insert(3, Card(new LocalCopier.EditGroup { Leader = free, Name = "New group" }, true));
+            var added = new LocalCopier.EditGroup { Leader = free, Name = "New group" };
+            dirty.Add(added);
+            root.Children.Insert(3, Card(added, true));
         }
+
+        private string Req(object card) { var req = Ui.Req(); saving[req] = card; return req; }
 
         // ---- Editor --------------------------------------------------
 
@@ -75,7 +91,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
 
             var fast = Ui.Number(g.FastStopTicks, 52);
             fast.ToolTip = "Fast copy: copy the moment the leader fills, with a stop this many ticks away, then move it to the leader's stop and target. 0 = wait for the leader's stop first.";
-            fast.LostFocus += (s, e) => dirty = true;
+            fast.LostFocus += (s, e) => dirty.Add(g);
             panel.Children.Add(Ui.Row(Ui.Label("Fast copy stop", 12), new TextBlock { Width = 8 }, fast, Ui.Label(" ticks (0 = off)", 11, false, 0.7)));
 
             panel.Children.Add(Ui.Label("Followers", 12, true));
@@ -91,9 +107,9 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
                     var ct = new ComboBox { Width = 82, ItemsSource = new[] { "standard", "mini", "micro" }, SelectedItem = (existing != null ? existing.ContractType : "standard"), Margin = new Thickness(4, 0, 0, 0) };
                     var max = Ui.Number(existing != null ? existing.Max : 0, 40);
                     var rev = new CheckBox { Content = "Reverse", IsChecked = (existing != null && existing.Reverse), Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                    foreach (var c in new Control[] { chk, mult, ct, max, rev }) c.LostFocus += (s, e) => dirty = true;
-                    chk.Click += (s, e) => dirty = true;
-                    rev.Click += (s, e) => dirty = true;
+                    foreach (var c in new Control[] { chk, mult, ct, max, rev }) c.LostFocus += (s, e) => dirty.Add(g);
+                    chk.Click += (s, e) => dirty.Add(g);
+                    rev.Click += (s, e) => dirty.Add(g);
                     var fr = Ui.Row(chk, Ui.Label("×", 12), mult, ct, Ui.Label(" max", 11, false, 0.7), max, rev);
                     followerPanel.Children.Add(fr);
                     if (existing != null && existing.PausedReason.Length > 0) followerPanel.Children.Add(Ui.Label("   Paused: " + existing.PausedReason, 11, false, 0.75));
@@ -102,9 +118,9 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
                 if (rows.Count == 0) followerPanel.Children.Add(Ui.Label("Share more accounts on the Accounts tab to add followers.", 11, false, 0.7));
             };
             fill();
-            leaderBox.SelectionChanged += (s, e) => { dirty = true; fill(); };
-            name.TextChanged += (s, e) => dirty = true;
-            enabled.Click += (s, e) => dirty = true;
+            leaderBox.SelectionChanged += (s, e) => { dirty.Add(g); fill(); };
+            name.TextChanged += (s, e) => dirty.Add(g);
+            enabled.Click += (s, e) => dirty.Add(g);
             panel.Children.Add(followerPanel);
 
             var save = Ui.Btn("Save");
@@ -122,14 +138,14 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
                     edited.Followers.Add(new LocalCopier.EditFollower { Acct = r.Item1, Enabled = r.Item2.IsChecked == true, Multiplier = mult > 0 ? mult : 1,
                         ContractType = (r.Item4.SelectedItem as string) ?? "standard", Max = (int)Ui.Parse(r.Item5), Reverse = r.Item6.IsChecked == true });
                 }
-                if (originalLeader.Length > 0 && originalLeader != ld) MibeVoBridgeAddOn.Local.DeleteGroup(g, Ui.Req());
-                MibeVoBridgeAddOn.Local.SaveGroup(edited, Ui.Req());
+                if (originalLeader.Length > 0 && originalLeader != ld) MibeVoBridgeAddOn.Local.DeleteGroup(g, Req(g));
+                MibeVoBridgeAddOn.Local.SaveGroup(edited, Req(g));
                 status.Text = "Saving…";
             };
             del.Click += (s, e) => {
-                if (isNew) { dirty = false; Build(); return; }
+                if (isNew) { dirty.Clear(); Build(); return; }
                 if (MessageBox.Show("Delete " + (g.Name.Length > 0 ? g.Name : "this group") + "? Copying stops for its followers. Open positions are not touched.", "MibeVo Bridge", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-                MibeVoBridgeAddOn.Local.DeleteGroup(g, Ui.Req());
+                MibeVoBridgeAddOn.Local.DeleteGroup(g, Req(g));
                 status.Text = "Deleting…";
             };
             del.IsEnabled = isNew || Ui.Online;

@@ -10,13 +10,21 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
     internal sealed class LimitsTab : ScrollViewer {
         private readonly StackPanel root = new StackPanel { Margin = new Thickness(12) };
         private readonly TextBlock status = Ui.Label("", 12, false, 0.8);
-        private bool dirty;
+        private readonly HashSet<object> dirty = new HashSet<object>();   // the cards with unsaved edits
+        private readonly Dictionary<string, object> saving = new Dictionary<string, object>();   // this tab's requests and the card each was sent for
 
         public LimitsTab() {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             Content = root;
             MibeVoBridgeAddOn.Local.ConfigChanged += OnConfig;
             MibeVoBridgeAddOn.Client.EditResult += OnEditResult;
+            // Showing another tab unloads this one; its handlers are added back, once, when it loads again.
+            Loaded += (s, e) => {
+                MibeVoBridgeAddOn.Local.ConfigChanged -= OnConfig;
+                MibeVoBridgeAddOn.Local.ConfigChanged += OnConfig;
+                MibeVoBridgeAddOn.Client.EditResult -= OnEditResult;
+                MibeVoBridgeAddOn.Client.EditResult += OnEditResult;
+            };
             Unloaded += (s, e) => {
                 MibeVoBridgeAddOn.Local.ConfigChanged -= OnConfig;
                 MibeVoBridgeAddOn.Client.EditResult -= OnEditResult;
@@ -24,19 +32,24 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
             Build();
         }
 
-        private void OnConfig() { Dispatcher.InvokeAsync(() => { if (!dirty) Build(); else status.Text = "Changed elsewhere — click Reload to see it (your unsaved edits will be lost)."; }); }
+        private void OnConfig() { Dispatcher.InvokeAsync(() => { if (dirty.Count == 0) Build(); else status.Text = "Changed elsewhere — click Reload to see it (your unsaved edits will be lost)."; }); }
         private void OnEditResult(string req, bool ok, bool stale, string error) {
             Dispatcher.InvokeAsync(() => {
+                // Another tab's results are not this tab's to show, and a result rebuilds the cards only
+                // when no other card has unsaved edits.
+                object card;
+                if (!saving.TryGetValue(req, out card)) return;
+                saving.Remove(req);
                 status.Text = ok ? "Saved to MibeVo." : (stale ? "Not saved: these limits were changed more recently elsewhere. Showing the latest." : "Not saved: " + error);
-                dirty = false;
-                Build();
+                dirty.Remove(card);
+                if (dirty.Count == 0) Build();
             });
         }
 
         private void Build() {
             root.Children.Clear();
             var reload = Ui.Btn("Reload");
-            reload.Click += (s, e) => { dirty = false; status.Text = ""; Build(); };
+            reload.Click += (s, e) => { dirty.Clear(); status.Text = ""; Build(); };
             root.Children.Add(Ui.Row(reload));
             root.Children.Add(status);
             root.Children.Add(Ui.Label("Checked before every entry and copy. A breach blocks new entries and alerts you; open positions keep their stops and are never closed. Blank = no limit.", 11, false, 0.6));
@@ -46,6 +59,8 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
             if (shared.Count == 0) root.Children.Add(Ui.Label("Share an account on the Accounts tab first.", 12, false, 0.7));
             foreach (var acct in shared) root.Children.Add(Card(acct));
         }
+
+        private string Req(object card) { var req = Ui.Req(); saving[req] = card; return req; }
 
         private System.Windows.UIElement Card(string acct) {
             Dictionary<string, object> l;
@@ -71,10 +86,10 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
             var ddType = new ComboBox { Width = 110, ItemsSource = new[] { "static", "trailing", "trail_to_be" }, Margin = new Thickness(4, 0, 0, 0), SelectedItem = has ? ((string)Json.GetStr(l, "drawdown_type") ?? "static") : "trailing" };
             var basis = new ComboBox { Width = 90, ItemsSource = new[] { "balance", "equity" }, Margin = new Thickness(4, 0, 0, 0), SelectedItem = has ? ((string)Json.GetStr(l, "trail_basis") ?? "balance") : "balance" };
 
-            foreach (var c in new Control[] { dl, dp, wl, wp, dd, sb, mt }) ((TextBox)c).TextChanged += (s, e) => dirty = true;
-            ddType.SelectionChanged += (s, e) => dirty = true;
-            basis.SelectionChanged += (s, e) => dirty = true;
-            on.Click += (s, e) => dirty = true;
+            foreach (var c in new Control[] { dl, dp, wl, wp, dd, sb, mt }) ((TextBox)c).TextChanged += (s, e) => dirty.Add(acct);
+            ddType.SelectionChanged += (s, e) => dirty.Add(acct);
+            basis.SelectionChanged += (s, e) => dirty.Add(acct);
+            on.Click += (s, e) => dirty.Add(acct);
 
             panel.Children.Add(Ui.Row(Ui.Label("Daily loss $", 12), dl, Ui.Label("   Daily profit $", 12), dp));
             panel.Children.Add(Ui.Row(Ui.Label("Week loss $", 12), wl, Ui.Label("   Week profit $", 12), wp));
@@ -102,12 +117,12 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
                     if (l.ContainsKey("week_start_weekday")) b.Append(",\"week_start_weekday\":").Append(Json.Num(num("week_start_weekday")));
                 }
                 b.Append("}");
-                MibeVoBridgeAddOn.Local.SaveLimits(acct, b.ToString(), Ui.Req());
+                MibeVoBridgeAddOn.Local.SaveLimits(acct, b.ToString(), Req(acct));
                 status.Text = "Saving…";
             };
             remove.Click += (s, e) => {
                 if (MessageBox.Show("Remove all limits from " + acct + "? Entries will no longer be checked against them.", "MibeVo Bridge", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-                MibeVoBridgeAddOn.Local.DeleteLimits(acct, Ui.Req());
+                MibeVoBridgeAddOn.Local.DeleteLimits(acct, Req(acct));
                 status.Text = "Removing…";
             };
             panel.Children.Add(Ui.Row(save, remove));

@@ -268,6 +268,13 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                     AddTarget(b, hasStop && !double.IsNaN(stopPx) ? stopPx : b.StopOrder.StopPrice, tgtPx);
                     continue;
                 }
+                // target-only exits + a new stop: rebuild as OCO pair, keeping the old target
+                // price unless a new one was given
+                if (!hasStop && hasTarget && !double.IsNaN(stopPx))
+                {
+                    AddTarget(b, stopPx, !double.IsNaN(tgtPx) ? tgtPx : b.TargetOrder.LimitPrice);
+                    continue;
+                }
                 if (hasStop && !double.IsNaN(stopPx)) { b.StopOrder.StopPriceChanged = stopPx; changes.Add(b.StopOrder); }
                 if (hasTarget && !double.IsNaN(tgtPx)) { b.TargetOrder.LimitPriceChanged = tgtPx; changes.Add(b.TargetOrder); }
             }
@@ -276,9 +283,10 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
         }
 
         // Cancel the old stop-only exits and place a fresh stop+target bracket (each leg uses the other as OCO peer).
+        // Target-only exits are rebuilt the same way, with the old target in the old stop's place.
         private void AddTarget(Bracket b, double stopPx, double tgtPx)
         {
-            Order oldStop = b.StopOrder;
+            Order oldStop = b.StopOrder != null && !IsTerminal(b.StopOrder.OrderState) ? b.StopOrder : b.TargetOrder;
             // The new pair takes the old stop's quantity, which position fitting may already have
             // reduced.
             int qty = oldStop.Quantity;

@@ -19,6 +19,18 @@ namespace MibeVoBridge.Tests
             Assert.Equal(BridgeStatus.Connected, Client.Status);
             Assert.Equal(MibeVoBridgeAddOn.Settings.InstallId, Json.GetStr(Platform.Received("hello"), "install_id"));
 
+            // A start while connected replaces the connection; the old one's end neither breaks the new one nor takes its frames.
+            var statuses = new List<BridgeStatus>();
+            Client.StatusChanged += (status, detail) => { lock (statuses) statuses.Add(status); };
+            for (int i = 0; i < 20; i++)
+            {
+                Platform.Service.ClearFrames();
+                Client.Start();
+                Platform.WaitReceived("snapshot");
+            }
+            System.Threading.Thread.Sleep(300);
+            lock (statuses) Assert.DoesNotContain(BridgeStatus.Reconnecting, statuses);
+
             Client.Unpair();
             Assert.Equal(BridgeStatus.NotPaired, Client.Status);
             Assert.Null(BridgeSettings.LoadToken());
@@ -97,7 +109,11 @@ namespace MibeVoBridge.Tests
                 + "\"sl\":{\"points\":10},\"tp\":{\"points\":20}";
             var ack = Command("c1", place);
             Assert.True((bool)ack["ok"]);
-            Order Leg(string prefix) { lock (acct.Orders) return acct.Orders.FirstOrDefault(o => o.Name.StartsWith(prefix) && o.OrderState == OrderState.Working); }
+            Order Leg(string prefix, string root = "ES")
+            {
+                lock (acct.Orders)
+                    return acct.Orders.FirstOrDefault(o => o.Name.StartsWith(prefix) && o.Instrument.MasterInstrument.Name == root && o.OrderState == OrderState.Working);
+            }
             Platform.WaitFor(() => Leg("RD-S-") != null && Leg("RD-T-") != null);
             Assert.Equal(5990, Leg("RD-S-").StopPrice);
             Assert.Equal(6020, Leg("RD-T-").LimitPrice);
@@ -116,13 +132,23 @@ namespace MibeVoBridge.Tests
             Assert.StartsWith("orders aren't allowed on Apex2", Json.GetStr(Command("c4", place.Replace("Apex1", "Apex2")), "error"));
             Assert.Equal("unsupported command cancel_all", Json.GetStr(Command("c5", "\"t\":\"cancel_all\",\"acct\":\"Apex1\""), "error"));
 
+            // A position with a target alone takes a new stop as an OCO pair with that target.
+            Platform.Instr("NQ", 21000);
+            Assert.True((bool)Command("c6", place.Replace("ES", "NQ").Replace("\"sl\":{\"points\":10},", ""))["ok"]);
+            Platform.WaitFor(() => Leg("RD-T-", "NQ") != null);
+            Assert.Null(Leg("RD-S-", "NQ"));
+            Assert.True((bool)Command("c7", "\"t\":\"rebracket\",\"acct\":\"Apex1\",\"instrument\":\"NQ\",\"sl\":{\"points\":5}")["ok"]);
+            Platform.WaitFor(() => Leg("RD-S-", "NQ")?.StopPrice == 20995);
+            Platform.WaitFor(() => Leg("RD-T-", "NQ")?.Oco == Leg("RD-S-", "NQ").Oco);
+            Assert.Equal(21020, Leg("RD-T-", "NQ").LimitPrice);
+
             // The window's per-account max refuses a larger place; its pause refuses any place, but a close still runs.
             settings.MaxContracts["Apex1"] = 1;
-            Assert.StartsWith("2 contracts is over this account's max of 1", Json.GetStr(Command("c6", place), "error"));
+            Assert.StartsWith("2 contracts is over this account's max of 1", Json.GetStr(Command("c8", place), "error"));
             settings.Paused = true;
-            Assert.Equal("paused", Json.GetStr(Command("c7", place), "error"));
-            Assert.Equal("Flattening", Json.GetStr(Command("c8", "\"t\":\"close\",\"acct\":\"Apex1\",\"instrument\":\"ES\",\"side\":\"long\""), "state"));
-            Platform.WaitFor(() => acct.Positions.All(x => x.MarketPosition == MarketPosition.Flat));
+            Assert.Equal("paused", Json.GetStr(Command("c9", place), "error"));
+            Assert.Equal("Flattening", Json.GetStr(Command("c10", "\"t\":\"close\",\"acct\":\"Apex1\",\"instrument\":\"ES\",\"side\":\"long\""), "state"));
+            Platform.WaitFor(() => acct.Positions.All(x => x.MarketPosition == MarketPosition.Flat || x.Instrument.MasterInstrument.Name != "ES"));
         }
 
         [Fact]

@@ -54,6 +54,11 @@ namespace MibeVoBridge.Tests
             Assert.Equal("abc123", s.InstallId);
             Assert.False(s.MaxContracts.ContainsKey("Sim101"));
             Assert.Equal(2, s.MaxContractsFor("Acct2"));
+
+            // A file held by another process can't be read; it is left as it is, not overwritten with defaults.
+            using (new FileStream(FileOf("bridge.settings"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Empty(BridgeSettings.Load().InstallId);
+            Assert.Equal("abc123", BridgeSettings.Load().InstallId);
         }
 
         [Fact]
