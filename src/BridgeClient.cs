@@ -40,7 +40,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
         /// </summary>
         long lastHeardTicks;        // last frame of ANY kind from the DO (pong, ping, or text)
 
-        // Set by BridgeAddOn.
+        // Set by MibeVoBridgeAddOn.
         public Func<string> SnapshotProvider;           // full { snapshot } frame
         public Func<List<string>> HistoryProvider;      // execution_report frames, on resync
         internal OrderExecutor Executor;
@@ -299,13 +299,13 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                     var ev = EditResult;
                     if (ev != null)
                     {
-                        object ook, ost;
-                        frame.TryGetValue("ok", out ook);
-                        frame.TryGetValue("stale", out ost);
+                        object ok, stale;
+                        frame.TryGetValue("ok", out ok);
+                        frame.TryGetValue("stale", out stale);
                         // A missing or non-bool ok/stale reads as false, and a missing req/error
                         // reads as "".
-                        ev(Json.GetStr(frame, "req") ?? "", ook is bool && (bool)ook,
-                           ost is bool && (bool)ost, Json.GetStr(frame, "error") ?? "");
+                        ev(Json.GetStr(frame, "req") ?? "", ok is bool && (bool)ok,
+                           stale is bool && (bool)stale, Json.GetStr(frame, "error") ?? "");
                     }
                     continue;
                 }

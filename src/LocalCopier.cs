@@ -429,11 +429,11 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                 return;
             }
             // Fast copies ship the given stop and no target.
-            double took = fast ? slPts : (f.Reverse ? tpPts : slPts);  // a reversed copy NEEDS the leader's target as its stop
+            double sl = fast ? slPts : (f.Reverse ? tpPts : slPts);  // a reversed copy NEEDS the leader's target as its stop
             // NaN on fast copies makes the target check below fail, so the order carries no
             // target.
-            double tootp = fast ? double.NaN : (f.Reverse ? slPts : tpPts);
-            if (!(took > 0))
+            double tp = fast ? double.NaN : (f.Reverse ? slPts : tpPts);
+            if (!(sl > 0))
             {
                 Result(g.Leader, f.Acct, fi, action, "skipped", "Reversed copy would have no stop (the leader has no target).", null, copyId);
                 return;
@@ -442,8 +442,8 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             {
                 Type = "place", CmdId = copyId, Acct = f.Acct, Instrument = fi,
                 Side = followerBuy ? "buy" : "sell", OrderType = "market", Qty = qty, Tag = "MibeVo copy",
-                Sl = new ExitLeg { Points = took },
-                Tp = tootp > 0 ? new ExitLeg { Points = tootp } : null,
+                Sl = new ExitLeg { Points = sl },
+                Tp = tp > 0 ? new ExitLeg { Points = tp } : null,
             };
             var ack = await place(cmd).ConfigureAwait(false);
             Report(g.Leader, f.Acct, fi, action, ack, filledAt, copyId, true, stopFoundMs, fast);

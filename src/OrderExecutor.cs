@@ -434,7 +434,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             // Fills on accounts not enabled in the settings are ignored.
             if (x == null || x.Account == null || !settings.EnabledAccounts.Contains(x.Account.Name)) return;
 
-            // Accumulated for op-02's history merge (doc 06 §3.4) — only for orders we didn't place.
+            // Accumulated for the history merge (doc 06 §3.4) — only for orders we didn't place.
             if (x.Order != null && (x.Order.Name == null || !x.Order.Name.StartsWith(Prefix)))
             {
                 lock (gate)
