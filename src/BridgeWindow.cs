@@ -233,8 +233,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
         {
             // Zero or negative values show as blank; otherwise up to two decimals in invariant
             // culture, e.g. 1234.567 becomes "1234.57".
-            var t = new TextBox { Width = width, Text = v > 0 ? v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "", Margin = new Thickness(4, 0, 0, 0) };
-            return t;
+            return new TextBox { Width = width, Text = v > 0 ? v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "", Margin = new Thickness(4, 0, 0, 0) };
         }
 
         public static double Parse(TextBox t)

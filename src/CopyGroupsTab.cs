@@ -110,8 +110,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
                     foreach (var c in new Control[] { chk, mult, ct, max, rev }) c.LostFocus += (s, e) => dirty.Add(g);
                     chk.Click += (s, e) => dirty.Add(g);
                     rev.Click += (s, e) => dirty.Add(g);
-                    var fr = Ui.Row(chk, Ui.Label("×", 12), mult, ct, Ui.Label(" max", 11, false, 0.7), max, rev);
-                    followerPanel.Children.Add(fr);
+                    followerPanel.Children.Add(Ui.Row(chk, Ui.Label("×", 12), mult, ct, Ui.Label(" max", 11, false, 0.7), max, rev));
                     if (existing != null && existing.PausedReason.Length > 0) followerPanel.Children.Add(Ui.Label("   Paused: " + existing.PausedReason, 11, false, 0.75));
                     rows.Add(Tuple.Create(acct, chk, mult, ct, max, rev));
                 }

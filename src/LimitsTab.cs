@@ -83,10 +83,10 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge {
             var dd = Ui.Number(num("max_drawdown"), 64);
             var sb = Ui.Number(num("starting_balance"), 80);
             var mt = Ui.Number(num("max_trades_per_day"), 40);
-            var ddType = new ComboBox { Width = 110, ItemsSource = new[] { "static", "trailing", "trail_to_be" }, Margin = new Thickness(4, 0, 0, 0), SelectedItem = has ? ((string)Json.GetStr(l, "drawdown_type") ?? "static") : "trailing" };
-            var basis = new ComboBox { Width = 90, ItemsSource = new[] { "balance", "equity" }, Margin = new Thickness(4, 0, 0, 0), SelectedItem = has ? ((string)Json.GetStr(l, "trail_basis") ?? "balance") : "balance" };
+            var ddType = new ComboBox { Width = 110, ItemsSource = new[] { "static", "trailing", "trail_to_be" }, Margin = new Thickness(4, 0, 0, 0), SelectedItem = has ? (Json.GetStr(l, "drawdown_type") ?? "static") : "trailing" };
+            var basis = new ComboBox { Width = 90, ItemsSource = new[] { "balance", "equity" }, Margin = new Thickness(4, 0, 0, 0), SelectedItem = has ? (Json.GetStr(l, "trail_basis") ?? "balance") : "balance" };
 
-            foreach (var c in new Control[] { dl, dp, wl, wp, dd, sb, mt }) ((TextBox)c).TextChanged += (s, e) => dirty.Add(acct);
+            foreach (var c in new[] { dl, dp, wl, wp, dd, sb, mt }) c.TextChanged += (s, e) => dirty.Add(acct);
             ddType.SelectionChanged += (s, e) => dirty.Add(acct);
             basis.SelectionChanged += (s, e) => dirty.Add(acct);
             on.Click += (s, e) => dirty.Add(acct);

@@ -263,9 +263,8 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
                 // stop-only exits + a new target: rebuild as OCO pair
                 if (hasStop && !hasTarget && !double.IsNaN(tgtPx))
                 {
-                    // Here hasStop is always true, so the new pair keeps the old stop price unless
-                    // a new one was given.
-                    AddTarget(b, hasStop && !double.IsNaN(stopPx) ? stopPx : b.StopOrder.StopPrice, tgtPx);
+                    // The new pair keeps the old stop price unless a new one was given.
+                    AddTarget(b, !double.IsNaN(stopPx) ? stopPx : b.StopOrder.StopPrice, tgtPx);
                     continue;
                 }
                 // target-only exits + a new stop: rebuild as OCO pair, keeping the old target
@@ -324,7 +323,7 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
 
             // The order event reports WHICH leg this is (activity spec §3.1): "RD-E-…" is the entry, "RD-S-…" the stop, "RD-T-…" the target,
             // "RD-C-…" a close order.
-            string role = o.Name.Length > 4 ? RoleName(o.Name[3]) : "";
+            string role = o.Name.Length > Prefix.Length + 1 ? RoleName(o.Name[Prefix.Length]) : "";
             // Every event for our own orders is reported before the bracket lookup, so close
             // orders, which are never in a bracket, are reported too.
             send("{\"t\":\"order\",\"acct\":" + Json.Str(o.Account.Name) + ",\"order_id\":" + Json.Str(o.OrderId)
@@ -678,17 +677,16 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
         private void TrackLateLeaderExit(Order o)
         {
             if (o.Name != null && o.Name.StartsWith(Prefix)) return;          // our own bracket legs
-            bool stopType = (o.OrderType == OrderType.StopMarket || o.OrderType == OrderType.StopLimit);
-            bool limitType = (o.OrderType == OrderType.Limit);
-            if (!(stopType || limitType)) return;
-            Position pos;
+            bool isStop = o.OrderType == OrderType.StopMarket || o.OrderType == OrderType.StopLimit;
+            bool limitType = o.OrderType == OrderType.Limit;
+            if (!(isStop || limitType)) return;
             lock (gate)
             {
                 if (leaderExits.ContainsKey(o)) return;
                 // only a position whose leader exits are already tracked takes a late stop/target
                 if (!leaderExits.Values.Any(x => x.Account == o.Account && x.Instrument == o.Instrument)) return;
             }
-            pos = null;
+            Position pos = null;
             lock (o.Account.Positions)
                 foreach (Position q in o.Account.Positions)
                     if (q.Instrument == o.Instrument && q.MarketPosition != MarketPosition.Flat) { pos = q; break; }
@@ -696,7 +694,6 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
             bool posLong = pos.MarketPosition == MarketPosition.Long;
             // exits protect entries and so are on the opposite action to the position they close (sell for a long, buyback for a short)
             if ((o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort) != posLong) return;
-            bool isStop = stopType;
             lock (gate)
             {
                 // At most one stop and one target are tracked per account and instrument; a second
