@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using NinjaTrader.Cbi;
@@ -272,10 +273,8 @@ namespace NinjaTrader.NinjaScript.AddOns.MibeVoBridge
         /// Visible accounts that are also enabled, in the watcher's order; enabled names not
         /// currently visible are left out.
         /// </summary>
-        public static List<string> SharedAccounts() => System.Linq.Enumerable.ToList(
-            System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Select(MibeVoBridgeAddOn.Watcher.VisibleAccounts(), (NinjaTrader.Cbi.Account a) => a.Name),
-                name => MibeVoBridgeAddOn.Settings.EnabledAccounts.Contains(name)));
+        public static List<string> SharedAccounts() => MibeVoBridgeAddOn.Watcher.VisibleAccounts()
+            .Select(a => a.Name).Where(name => MibeVoBridgeAddOn.Settings.EnabledAccounts.Contains(name)).ToList();
 
         /// <summary>
         /// Connecting and Reconnecting count as offline; only Connected is true.
