@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MibeVoBridge.Tests
 {
-    /// <summary>J7-J9: manual-order reports, exit fitting and the local copier, through the add-on as its start joins it.</summary>
+    /// <summary>Manual-order reports, exit fitting and the local copier, through the add-on as its start joins it.</summary>
     public sealed class CopyTests
     {
         static readonly string ES = "ES " + Platform.Front;

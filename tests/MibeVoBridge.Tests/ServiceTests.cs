@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MibeVoBridge.Tests
 {
-    /// <summary>J2-J6, J10: the add-on as its start joins it, against the service stand-in.</summary>
+    /// <summary>The add-on as its start joins it, against the service stand-in.</summary>
     public sealed class ServiceTests
     {
         static BridgeClient Client => MibeVoBridgeAddOn.Client;

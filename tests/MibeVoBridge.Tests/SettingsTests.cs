@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MibeVoBridge.Tests
 {
-    /// <summary>J12: settings and token persistence, each test in a fresh user data folder.</summary>
+    /// <summary>Settings and token persistence, each test in a fresh user data folder.</summary>
     public sealed class SettingsTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "mibevo-settings-" + Guid.NewGuid().ToString("N"));
@@ -65,9 +65,9 @@ namespace MibeVoBridge.Tests
         public void TokenRoundTripsProtectedAndClears()
         {
             Assert.Null(BridgeSettings.LoadToken());
-            BridgeSettings.SaveToken("tok-J12");
-            Assert.DoesNotContain("tok-J12", Encoding.UTF8.GetString(File.ReadAllBytes(FileOf("bridge.token"))));
-            Assert.Equal("tok-J12", BridgeSettings.LoadToken());
+            BridgeSettings.SaveToken("saved-token");
+            Assert.DoesNotContain("saved-token", Encoding.UTF8.GetString(File.ReadAllBytes(FileOf("bridge.token"))));
+            Assert.Equal("saved-token", BridgeSettings.LoadToken());
 
             BridgeSettings.ClearToken();
             Assert.False(File.Exists(FileOf("bridge.token")));
@@ -77,13 +77,13 @@ namespace MibeVoBridge.Tests
         [Fact]
         public void TokenFileNotProtectedByDpapiReadsAsNotPaired()
         {
-            BridgeSettings.SaveToken("tok-J12");
+            BridgeSettings.SaveToken("saved-token");
             var raw = File.ReadAllBytes(FileOf("bridge.token"));
             raw[raw.Length / 2] ^= 1;
             File.WriteAllBytes(FileOf("bridge.token"), raw);
             Assert.Null(BridgeSettings.LoadToken());
 
-            File.WriteAllText(FileOf("bridge.token"), "tok-J12 written as plain text, never protected");
+            File.WriteAllText(FileOf("bridge.token"), "saved-token written as plain text, never protected");
             Assert.Null(BridgeSettings.LoadToken());
         }
     }

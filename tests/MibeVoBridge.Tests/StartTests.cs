@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MibeVoBridge.Tests
 {
-    /// <summary>J1 and J5: the start joins the watcher to the platform's accounts.</summary>
+    /// <summary>The start joins the watcher to the platform's accounts.</summary>
     public sealed class StartTests
     {
         [Fact]
